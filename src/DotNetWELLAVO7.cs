@@ -31,7 +31,19 @@ public class DotNetWELLAVO7
 	private WELLAVO.CreateMPT withEventsField_MPTCreator;
 	private WELLAVO.CreateMPT MPTCreator {
 		get { return withEventsField_MPTCreator; }
-		set { withEventsField_MPTCreator = value; }
+		set {
+			if (withEventsField_MPTCreator != null) {
+				withEventsField_MPTCreator.OnProgress -= MPUMPTCreator_OnProgress;
+				withEventsField_MPTCreator.OnError -= MPUMPTCreator_OnError;
+				withEventsField_MPTCreator.OnFinished -= MPUMPTCreator_OnFinished;
+			}
+			withEventsField_MPTCreator = value;
+			if (withEventsField_MPTCreator != null) {
+				withEventsField_MPTCreator.OnProgress += MPUMPTCreator_OnProgress;
+				withEventsField_MPTCreator.OnError += MPUMPTCreator_OnError;
+				withEventsField_MPTCreator.OnFinished += MPUMPTCreator_OnFinished;
+			}
+		}
 	}
 	private TerraExplorerX.SGWorld70 sgWorld;
 	/// <summary>

@@ -36,4 +36,55 @@ namespace TerraExplorerX
             [return: MarshalAs(UnmanagedType.BStr)] get;
         }
     }
+
+    // The type library's GUIDs of the types below are not in the project, so each is declared as a
+    // plain interface.
+    public interface ITerraExplorerObject70
+    {
+    }
+
+    public interface IApplication65
+    {
+        string ExecutablePath { get; }
+    }
+
+    public interface SGWorld65
+    {
+        IApplication65 Application { get; }
+    }
+
+    public interface IApplication70
+    {
+        string ExecutablePath { get; }
+    }
+
+    public interface ICreator70
+    {
+        ITerrainRasterLayer70 CreateImageryLayer(string FileName, double Left, double Top, double Right,
+            double Bottom, double Altitude, string PlugName, string GroupID, string Description);
+
+        ITerrainRasterLayer70 CreateElevationLayer(string FileName, double Left, double Top, double Right,
+            double Bottom, double Altitude, string PlugName, string GroupID, string Description);
+    }
+
+    public interface IProjectTree70
+    {
+        void DeleteItem(string ItemID);
+    }
+
+    public interface ICoordServices70
+    {
+        ICoordinateSystem70 CreateCoordinateSystem(string WellKnownText);
+    }
+
+    public interface SGWorld70
+    {
+        IApplication70 Application { get; }
+
+        ICreator70 Creator { get; }
+
+        IProjectTree70 ProjectTree { get; }
+
+        ICoordServices70 CoordServices { get; }
+    }
 }

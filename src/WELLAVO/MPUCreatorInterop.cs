@@ -3,10 +3,9 @@ using System.Runtime.InteropServices;
 namespace WELLAVO
 {
     /// <summary>
-    /// Embedded interop type; the type library GUID and name tie it to the COM definition, so
-    /// values must match the library.
+    /// Declared from the type library eab73fcf-e636-435e-98b2-a74d630fc03b, so values must match the
+    /// library. Not marked as embedded interop types: callers have no interop assembly to match them.
     /// </summary>
-    [TypeIdentifier("eab73fcf-e636-435e-98b2-a74d630fc03b", "WELLAVO.E_MPU")]
     public enum E_MPU
     {
         E_MPU_BEING_CREATED = 0,
@@ -27,7 +26,6 @@ namespace WELLAVO
         E_MPU_WIDTH_OR_HEIGHT_0 = 15
     }
 
-    [TypeIdentifier("eab73fcf-e636-435e-98b2-a74d630fc03b", "WELLAVO.MPUType")]
     public enum MPUType
     {
         /// <summary>
@@ -38,18 +36,39 @@ namespace WELLAVO
     }
 
     // Events for creating MPU setup:
-    [TypeIdentifier("eab73fcf-e636-435e-98b2-a74d630fc03b", "WELLAVO._ICreateMPUEvents_OnErrorEventHandler")]
     public delegate void _ICreateMPUEvents_OnErrorEventHandler(E_MPU errorCode, [MarshalAs(UnmanagedType.BStr)] string errorString);
 
     /// <summary>
     /// Called once when creation ends; aborted tells a cancelled run from a completed one.
     /// </summary>
-    [TypeIdentifier("eab73fcf-e636-435e-98b2-a74d630fc03b", "WELLAVO._ICreateMPUEvents_OnFinishedEventHandler")]
     public delegate void _ICreateMPUEvents_OnFinishedEventHandler(bool aborted, [MarshalAs(UnmanagedType.BStr)] string outputFilename);
 
     /// <summary>
     /// Reports creation progress as a percentage.
     /// </summary>
-    [TypeIdentifier("eab73fcf-e636-435e-98b2-a74d630fc03b", "WELLAVO._ICreateMPUEvents_OnProgressEventHandler")]
     public delegate void _ICreateMPUEvents_OnProgressEventHandler(double Percent);
+
+    /// <summary>
+    /// The MPT creator that DotNetWELLAVO7 drives. Its GUID is not in the project, so it is declared
+    /// as a plain interface.
+    /// </summary>
+    public interface CreateMPT
+    {
+        void SetMpp(float mpp, float smallestUnit);
+
+        void Reproject(string srcWKT, string dstWKT);
+
+        void SetOutputFormat(int format, int quality);
+
+        void Create(string plugName, string srcFilename, string outputFilename, string enginePath,
+            bool layerIncludeSrc, bool option6, bool option7, MPUType mpuType);
+
+        void Cancel();
+
+        event _ICreateMPUEvents_OnProgressEventHandler OnProgress;
+
+        event _ICreateMPUEvents_OnErrorEventHandler OnError;
+
+        event _ICreateMPUEvents_OnFinishedEventHandler OnFinished;
+    }
 }
