@@ -167,7 +167,7 @@ char16_t* ToolAssist_GetDataFile(const char16_t* inFilePath, int iDataLocation)
 char16_t* ToolAssist_LoopOverAllData(const char16_t* inFilePath, const char16_t* regex,
                                      PathCallback pathEventHandler, bool isDirectory)
 {
-    fs::path root = ToUtf8(inFilePath);
+    fs::path root = fs::absolute(ToUtf8(inFilePath));
     std::vector<std::string> found;
     try {
         std::regex filter(ToUtf8(regex));
