@@ -302,13 +302,17 @@ public class ToolAssistInterop
     private void Release()
     {
         IntPtr addressOfFunctionToCall = GetProcAddress(toolAssistDLL, "ToolAssist_ReleaseInterface");
-        TA_ReleaseInterface callFunction =
-            (TA_ReleaseInterface)Marshal.GetDelegateForFunctionPointer(
-                        addressOfFunctionToCall,
-                        typeof(TA_ReleaseInterface));
+        // Zero when the library or the export was missing at construction: there is nothing to release.
+        if (addressOfFunctionToCall != IntPtr.Zero)
+        {
+            TA_ReleaseInterface callFunction =
+                (TA_ReleaseInterface)Marshal.GetDelegateForFunctionPointer(
+                            addressOfFunctionToCall,
+                            typeof(TA_ReleaseInterface));
 
-        // free the Reference to the ToolsAssist interface
-        callFunction(toolAssistObj);
+            // free the Reference to the ToolsAssist interface
+            callFunction(toolAssistObj);
+        }
 
         // After this the handle and the interface pointer are invalid; any further instance call
         // would resolve exports from an unloaded module.

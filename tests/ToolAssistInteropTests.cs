@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Xunit;
 using static ToolAssistInterop;
 
@@ -86,5 +88,18 @@ public class ToolAssistInteropTests
 
         Assert.NotEqual(first, Add(""));
         Assert.Equal(first, Add(group));
+    }
+
+    [Fact]
+    public void FinalizingAnInstanceWhoseLibraryNeverLoadedDoesNotThrow()
+    {
+        // An uninitialized instance holds what a constructor that failed to load the library leaves.
+        foreach (Type type in new[] { typeof(ToolAssistInterop), typeof(JalvoRio.SessionManagerInterop) })
+        {
+            object unloaded = RuntimeHelpers.GetUninitializedObject(type);
+            GC.SuppressFinalize(unloaded);
+
+            type.GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(unloaded, null);
+        }
     }
 }

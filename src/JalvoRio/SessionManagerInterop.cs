@@ -275,8 +275,11 @@ namespace JalvoRio
 		{
 			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_ReleaseInterface>());
 
-			SessionManagerInterop_ReleaseInterface func = (SessionManagerInterop_ReleaseInterface)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_ReleaseInterface));
-			func(sessionmanagercommandsObj);
+			// Zero when the library or the export was missing at construction: there is nothing to release.
+			if (funcPtr != IntPtr.Zero) {
+				SessionManagerInterop_ReleaseInterface func = (SessionManagerInterop_ReleaseInterface)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_ReleaseInterface));
+				func(sessionmanagercommandsObj);
+			}
 		}
 
 		/// <summary>
