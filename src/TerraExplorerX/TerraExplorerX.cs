@@ -21,11 +21,13 @@ namespace TerraExplorerX
     }
 
     /// <summary>
-    /// Derives from ITerraExplorerObject70, so the base interface's members precede these in the
-    /// vtable.
+    /// Derives from ITerraExplorerObject70, whose members precede these in the type library's vtable.
+    /// A declared interface's vtable holds no inherited members, so these are called through
+    /// IDispatch, by name.
     /// </summary>
     [ComImport]
     [Guid("49f61759-6663-4802-8d0a-2ac22870b2c6")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier()]
     public interface ITerrainRasterLayer70 : ITerraExplorerObject70
     {
