@@ -197,18 +197,18 @@ public class ToolAssistInterop
         // This export is looked up in TerraExplorerUtils.dll, not in ToolsCommon.dll.
         IntPtr dllPtr = LoadLibrary(ToolAssistInterop.GetDLLPath("TerraExplorerUtils.dll"));
         IntPtr addressOfFunctionToCall = GetProcAddress(dllPtr, "ToolAssist_FindC2MPDLL");
-        IntPtr ptrInFileName = Marshal.StringToHGlobalUni(toolName);
-        IntPtr ptrInFolderPath = Marshal.StringToHGlobalUni(inFileName);
+        IntPtr ptrToolName = Marshal.StringToHGlobalUni(toolName);
+        IntPtr ptrInFileName = Marshal.StringToHGlobalUni(inFileName);
 
         TA_FindC2MPDLL callFunction =
         (TA_FindC2MPDLL)Marshal.GetDelegateForFunctionPointer(
                     addressOfFunctionToCall,
                     typeof(TA_FindC2MPDLL));
-        IntPtr ptrbuf = callFunction(ptrInFileName, ptrInFolderPath);
+        IntPtr ptrbuf = callFunction(ptrToolName, ptrInFileName);
 
         string result = Marshal.PtrToStringUni(ptrbuf);
+        Marshal.FreeHGlobal(ptrToolName);
         Marshal.FreeHGlobal(ptrInFileName);
-        Marshal.FreeHGlobal(ptrInFolderPath);
         FreeLibraryAndReleaseBuffer(dllPtr, ptrbuf);
 
         return result;
@@ -531,7 +531,7 @@ public class ToolAssistInterop
         /// Cdecl is required because the native side calls back with that convention.
         /// </summary>
         [UnmanagedFunctionPointerAttribute(CallingConvention.Cdecl)]
-        public delegate void LocalPathEventHandler(IntPtr propertyName);
+        public delegate void LocalPathEventHandler(IntPtr path);
 
         // IntPtr inFilePath, IntPtr regex, IntPtr msgOutIndicator,int isDirectory
         [UnmanagedFunctionPointerAttribute(CallingConvention.Cdecl)]
