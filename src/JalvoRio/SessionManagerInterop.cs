@@ -136,7 +136,7 @@ namespace JalvoRio
 		/// The delegate type's name is also the export name looked up, so renaming a delegate
 		/// changes which export is resolved.
 		/// </summary>
-		private static string N<T>() { return typeof(T).Name; }
+		private static string ExportName<T>() { return typeof(T).Name; }
 
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate IntPtr SessionManagerInterop_GetInterface(IntPtr contextName);
@@ -261,7 +261,7 @@ namespace JalvoRio
 
 		private IntPtr GetInterface(string contextName = "")
 		{
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_GetInterface>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_GetInterface>());
 
 			IntPtr ptrContextName = Marshal.StringToHGlobalUni(contextName);
 			SessionManagerInterop_GetInterface func = (SessionManagerInterop_GetInterface)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_GetInterface));
@@ -273,7 +273,7 @@ namespace JalvoRio
 
 		private void ReleaseInterface()
 		{
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_ReleaseInterface>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_ReleaseInterface>());
 
 			// Zero when the library or the export was missing at construction: there is nothing to release.
 			if (funcPtr != IntPtr.Zero) {
@@ -290,14 +290,14 @@ namespace JalvoRio
 		{
 			string retVal="";
 
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_GetPropertyValue>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_GetPropertyValue>());
 
 			IntPtr ptrPropertyName = Marshal.StringToHGlobalUni(propertyName);
 			SessionManagerInterop_GetPropertyValue func = (SessionManagerInterop_GetPropertyValue)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_GetPropertyValue));
 			IntPtr ptrBStr = func(sessionmanagercommandsObj, ptrPropertyName);
 			retVal = Marshal.PtrToStringUni(ptrBStr);
 
-			funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_FreeMemory>());
+			funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_FreeMemory>());
 			SessionManagerInterop_FreeMemory funcFreeMemory = (SessionManagerInterop_FreeMemory)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_FreeMemory));
 			funcFreeMemory(ptrBStr);
 
@@ -309,7 +309,7 @@ namespace JalvoRio
 
 		public void SetPropertyValue(string propertyName, string propertyvalue)
 		{
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_SetPropertyValue>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_SetPropertyValue>());
 
 			IntPtr ptrPropertyName = Marshal.StringToHGlobalUni(propertyName);
 			IntPtr ptrPropertyValue = Marshal.StringToHGlobalUni(propertyvalue);
@@ -323,7 +323,7 @@ namespace JalvoRio
 
 		public void ClearPropertyValue(string propertyName)
 		{
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_ClearPropertyValue>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_ClearPropertyValue>());
 			IntPtr ptrPropertyName = Marshal.StringToHGlobalUni(propertyName);
 
 			SessionManagerInterop_ClearPropertyValue func = (SessionManagerInterop_ClearPropertyValue)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_ClearPropertyValue));
@@ -342,7 +342,7 @@ namespace JalvoRio
 				DetachPropertyEvent(propertyName,(PropertyEventHandler)hashEvents[(propertyName)]);
 			}
 
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_AttachPropertyEvent>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_AttachPropertyEvent>());
 			IntPtr ptrPropertyName = Marshal.StringToHGlobalUni(propertyName);
 
 			SessionManagerInterop_AttachPropertyEvent func = (SessionManagerInterop_AttachPropertyEvent)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_AttachPropertyEvent));
@@ -361,7 +361,7 @@ namespace JalvoRio
 			if (hashEvents.Contains(propertyName)) {
 				hashEvents.Remove(propertyName);
 
-				IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_DetachPropertyEvent>());
+				IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_DetachPropertyEvent>());
 				IntPtr ptrPropertyName = Marshal.StringToHGlobalUni(propertyName);
 
 				SessionManagerInterop_DetachPropertyEvent func = (SessionManagerInterop_DetachPropertyEvent)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_DetachPropertyEvent));
@@ -373,7 +373,7 @@ namespace JalvoRio
 
 		public void LogMessage(string message, Severity errorLevel)
 		{
-			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, N<SessionManagerInterop_LogMessage>());
+			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_LogMessage>());
 			IntPtr ptrMessage = Marshal.StringToHGlobalUni(message);
 
 			SessionManagerInterop_LogMessage func = (SessionManagerInterop_LogMessage)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(SessionManagerInterop_LogMessage));
