@@ -252,8 +252,8 @@ public class DotNetWELLAVO7
         {
             return strDllname;
         }
-        var str = this.getSGWorld().Application.ExecutablePath;
-        strDllname = System.IO.Path.Combine(str, _DLLname);
+        var strEnginePath = this.getSGWorld().Application.ExecutablePath;
+        strDllname = System.IO.Path.Combine(strEnginePath, _DLLname);
         if (System.IO.File.Exists(strDllname))
         {
             return strDllname;
