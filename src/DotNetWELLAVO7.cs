@@ -178,11 +178,11 @@ public class DotNetWELLAVO7
 			MPTCreator = (WELLAVO.CreateMPT)System.Activator.CreateInstance(System.Type.GetTypeFromCLSID(new Guid("A16B6129-936B-4722-A83C-1298C028AED2")));
 
 			//this is the smallest unit
-			MPTCreator.SetMpp(0f,90f/(64f));
+			MPTCreator.SetMpp(0f,90f/64f);
 
 			// With no WKT given, a temporary layer is created only to read its source WKT, then
 			// removed from the project tree at once.
-			if ((strSrcWKT == null))
+			if (strSrcWKT == null)
 			{
                 TerraExplorerX.ITerrainRasterLayer70 srcLayer;
     				if (mpuType == WELLAVO.MPUType.MpuType_Image) {

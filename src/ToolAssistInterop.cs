@@ -96,9 +96,7 @@ public class ToolAssistInterop
                         addressOfFunctionToCall,
                         typeof(TA_GetInterface));
 
-        IntPtr obj = callFunction();
-
-        return obj;
+        return callFunction();
     }
 
 

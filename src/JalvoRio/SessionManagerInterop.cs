@@ -208,7 +208,7 @@ namespace JalvoRio
 			}
 
 			// Covers the constructor's default of "" as well as null.
-			if ((strDLLPath == null || strDLLPath.Length == 0)) {
+			if (strDLLPath == null || strDLLPath.Length == 0) {
 				strDLLPath = getSGWorld().Application.ExecutablePath;
 			}
 			
@@ -339,7 +339,7 @@ namespace JalvoRio
 		public void AttachPropertyEvent(string propertyName, PropertyEventHandler handler)
 		{
 			if (hashEvents.Contains(propertyName)) {
-				DetachPropertyEvent(propertyName,(PropertyEventHandler)hashEvents[(propertyName)]);
+				DetachPropertyEvent(propertyName,(PropertyEventHandler)hashEvents[propertyName]);
 			}
 
 			IntPtr funcPtr = GetProcAddress(sessionmanagercommandsDLL, ExportName<SessionManagerInterop_AttachPropertyEvent>());
